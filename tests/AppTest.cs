@@ -120,7 +120,7 @@ namespace BELRINOR.Tests
 
         protected void Nav(string key) { Click(All<NavItem>(Form).Single(n => (string)n.Tag == key)); Pump(100); }
 
-        protected BButton Button(string text, Control root = null) { return All<BButton>(root ?? Form).First(b => b.Text == text); }
+        protected BButton Button(string text, Control root = null) { return All<BButton>(root ?? Form).First(b => b.Text == text && (root != null || b.Visible)); }
 
         protected static void Click(Control c) { typeof(Control).GetMethod("OnClick", Any).Invoke(c, new object[] { EventArgs.Empty }); Pump(60); }
 
@@ -136,20 +136,23 @@ namespace BELRINOR.Tests
             Pump(60);
         }
 
-        // The open menu or popup that the app showed last.
-        protected static ToolStripDropDown Popup()
+        readonly HashSet<ToolStripDropDown> popups = new HashSet<ToolStripDropDown>();
+        // The menu or popup that the app showed last.
+        protected ToolStripDropDown Popup()
         {
             var list = (System.Collections.IList)typeof(ToolStripManager).GetField("toolstrips", Any).GetValue(null);
             return list.Cast<object>().Select(o => o is WeakReference ? ((WeakReference)o).Target : o)
-                       .OfType<ToolStripDropDown>().Last(t => t.Visible && !t.IsDisposed);
+                       .OfType<ToolStripDropDown>().First(t => t.Visible && !t.IsDisposed && !(t.OwnerItem is ToolStripMenuItem) && popups.Add(t));
         }
 
         protected void Menu(params string[] path)
         {
-            ToolStripItemCollection items = Popup().Items;
+            var root = Popup();
+            ToolStripItemCollection items = root.Items;
             ToolStripMenuItem it = null;
-            foreach (string p in path) { it = items.OfType<ToolStripMenuItem>().First(x => x.Text.StartsWith(p)); items = it.DropDownItems; }
+            foreach (string p in path) { it = items.OfType<ToolStripMenuItem>().FirstOrDefault(x => x.Text.StartsWith(p)); Assert.True(it != null, string.Join(" / ", items.Cast<ToolStripItem>().Select(x => x.Text))); items = it.DropDownItems; }
             it.PerformClick();
+            root.Close();
             Pump(100);
         }
 
