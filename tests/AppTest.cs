@@ -60,7 +60,16 @@ namespace BELRINOR.Tests
         public virtual void Dispose()
         {
             answerer.Stop(); answerer.Dispose();
-            if (Form != null) { Form.Dispose(); Pump(50); }
+            Shut();
+        }
+
+        // The window closes with its process in the app; here its timer has to stop too.
+        protected void Shut()
+        {
+            if (Form == null) return;
+            Field<Timer>("tick").Stop();
+            Form.Dispose(); Form = null;
+            Pump(50);
         }
 
         protected static string Temp()

@@ -109,7 +109,7 @@ namespace BELRINOR.Tests
                 Open();
                 Assert.Equal(kv[1], Field<Label>("title").Text);
                 Assert.True(Field<System.Collections.Generic.Dictionary<string, Panel>>("pages")[kv[0]].Visible);
-                Form.Dispose(); Form = null;
+                Shut();
             }
         }
     }
