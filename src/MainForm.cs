@@ -257,6 +257,8 @@ namespace BELRINOR
             if (key == "term") RescanTerminals(false);
             if (key == "log") RefreshLog();
             if (key == "lic") RefreshLicence();
+            // The cards keep the status they last showed, and online is judged when they paint.
+            if (key == "dash") RefreshDashboard();
         }
 
         Panel NewPage(string key)

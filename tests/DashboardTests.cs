@@ -40,6 +40,16 @@ namespace BELRINOR.Tests
             Pump(700);
             Assert.Equal(10300, Cards()[1].S.Equity);
             Assert.Equal("0 copying   ·   0 paused   ·   1 locked", Field<Label>("slaveSummary").Text);
+            // Back from another page, a card shows the account as it is now, not as it was.
+            Status("100", "master", 19, "NONE", 21, Environment.TickCount - 4000);
+            Pump(700);
+            Nav("log");
+            Pump(1500);
+            Status("100", "master", 19, "NONE");
+            Pump(600);
+            Nav("dash");
+            Assert.True(Cards()[0].S.Online);
+
             Status("200", "slave", 21, Environment.TickCount - 20000);
             Pump(700);
             Assert.False(Cards()[1].S.Online);
