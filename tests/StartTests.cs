@@ -61,6 +61,22 @@ namespace BELRINOR.Tests
         }
 
         [Fact]
+        public void RunWithoutInstallingStartsThisExeAgainPortable()
+        {
+            try
+            {
+                using (var p = Run(""))
+                {
+                    X("mousemove --window " + X("search --sync --name \"^Install GALBENO Trade Copier$\"") + " 320 300 click 1");
+                    Assert.True(p.WaitForExit(20000));
+                }
+                Assert.NotEqual("", X("search --sync --name \"GALBENO Software$\""));
+                Assert.False(Directory.Exists(Paths.LocalApp));
+            }
+            finally { Process.Start("pkill", "-f \"Trade Copier.exe /portable\"").WaitForExit(); }
+        }
+
+        [Fact]
         public void UninstallAsksThenRemovesTheUninstallEntry()
         {
             Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstKey).Dispose();
