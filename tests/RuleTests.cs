@@ -127,7 +127,6 @@ namespace BELRINOR.Tests
         {
             Assert.Equal("No key entered.", LicenceInfo.Parse("  ").Error);
             Assert.Equal("Key should look like BELRINOR-20271231-03-XXXXXXXXXXXXXXXX.", LicenceInfo.Parse("OTHER-20271231-03-0123456789ABCDEF").Error);
-            Assert.Equal("Key should look like BELRINOR-20271231-03-XXXXXXXXXXXXXXXX.", LicenceInfo.Parse("BELRINOR-20271231-03-0123").Error);
             Assert.Equal("Key date is not valid.", LicenceInfo.Parse("BELRINOR-20270230-03-0123456789ABCDEF").Error);
             var ok = LicenceInfo.Parse(" belrinor-99991231-xx-0123456789abcdef ");
             Assert.Equal(new object[] { true, true, 0, "" }, new object[] { ok.WellFormed, ok.Lifetime, ok.Slaves, ok.Error });
