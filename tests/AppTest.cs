@@ -176,7 +176,7 @@ namespace BELRINOR.Tests
         protected Process Run(string args, Action<ProcessStartInfo> env = null)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "GALBENO Trade Copier.exe") + "\" " + args)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
+                { UseShellExecute = false, WorkingDirectory = Root };
             if (env != null) env(psi);
             return Process.Start(psi);
         }

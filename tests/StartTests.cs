@@ -14,16 +14,17 @@ namespace BELRINOR.Tests
         [Fact]
         public void SelfTestPassesOnAFreshSharedFolderAndFailsWhereItCannotWrite()
         {
-            using (var p = Run("/selftest"))
+            // Only here is the output read: a copy that the app starts would die writing to a closed pipe.
+            using (var p = Run("/selftest", psi => psi.RedirectStandardOutput = true))
             {
                 string output = p.StandardOutput.ReadToEnd(); p.WaitForExit();
-                Assert.True(p.ExitCode == 0, output + p.StandardError.ReadToEnd());
+                Assert.True(p.ExitCode == 0, output);
                 Assert.Contains("OK    EA files", output);
                 Assert.Contains("Self-test passed", output);
             }
             string blocker = Path.Combine(Root, "blocker");
             File.WriteAllText(blocker, "");
-            using (var p = Run("/selftest", psi => psi.EnvironmentVariables["BELRINOR_ROOT"] = blocker))
+            using (var p = Run("/selftest", psi => { psi.RedirectStandardOutput = true; psi.EnvironmentVariables["BELRINOR_ROOT"] = blocker; }))
             {
                 string output = p.StandardOutput.ReadToEnd(); p.WaitForExit();
                 Assert.Equal(1, p.ExitCode);
