@@ -14,6 +14,7 @@ namespace BELRINOR
         public static int Run()
         {
             int failed = 0, total = 0;
+            byte[] ex5 = Payload.Ex5, ex4 = Payload.Ex4;
             // Each check returns its detail, or throws to fail.
             Action<string, Func<string>> check = (name, body) =>
             {
@@ -46,11 +47,11 @@ namespace BELRINOR
             });
             check("EA files", () =>
             {
-                if (Payload.Ex5 == null) throw new Exception("GALBENO Trade Copier.ex5 not found");
-                if (Payload.Ex4 == null) throw new Exception("GALBENO Trade Copier.ex4 not found");
+                if (ex5 == null) throw new Exception("GALBENO Trade Copier.ex5 not found");
+                if (ex4 == null) throw new Exception("GALBENO Trade Copier.ex4 not found");
                 return "ex5 and ex4 found";
             });
-            check("terminal scan", () => TerminalScanner.Scan(Payload.Ex5, Payload.Ex4).Count + " terminal(s) found");
+            check("terminal scan", () => TerminalScanner.Scan(ex5, ex4).Count + " terminal(s) found");
 
             Console.WriteLine(failed == 0 ? "Self-test passed: " + total + " checks." : "Self-test FAILED: " + failed + " of " + total + " checks.");
             return failed == 0 ? 0 : 1;
