@@ -40,7 +40,7 @@ static class Terminal
         Console.WriteLine(platform + " terminal stand-in in " + dir + ", data folder " + data);
 
         string version = null;
-        double dayStart = 0, startBal = 0, peak = 0;
+        double start = 0, peak = 0;
         while (true)
         {
             Thread.Sleep(500);
@@ -51,12 +51,12 @@ static class Terminal
                 Console.WriteLine("EA loaded, version " + version);
             }
             if (version == null) continue;
-            try { Report(dir, data, common, platform, version, ref dayStart, ref startBal, ref peak); }
+            try { Report(dir, data, common, platform, version, ref start, ref peak); }
             catch (IOException e) { Console.WriteLine(e.Message); }
         }
     }
 
-    static void Report(string dir, string data, string common, string platform, string version, ref double dayStart, ref double startBal, ref double peak)
+    static void Report(string dir, string data, string common, string platform, string version, ref double start, ref double peak)
     {
         var acc = new Dictionary<string, string>();
         foreach (string ln in File.ReadAllLines(Path.Combine(dir, "account.txt")))
@@ -68,7 +68,8 @@ static class Terminal
         double Num(string s) => double.TryParse(s, NumberStyles.Float, Inv, out double v) ? v : 0;
         string login = Get("login");
         double balance = Num(Get("balance")), equity = Num(Get("equity"));
-        if (dayStart == 0) { dayStart = balance; startBal = balance; }
+        // The balance at the first report starts both the day and the account; it never trades.
+        if (start == 0) start = balance;
         peak = Math.Max(peak, equity);
 
         // This account's line and the master's licence in config.txt, if any.
@@ -84,8 +85,8 @@ static class Terminal
         string role = cfg?[2] ?? "idle", master = role == "slave" ? cfg[3] : "";
         bool shadow = cfg != null && cfg[5] == "shadow";
         double dailyLimit = cfg == null ? 0 : Num(cfg[9]), maxLimit = cfg == null ? 0 : Num(cfg[10]);
-        double from = cfg != null && Num(cfg[12]) > 0 ? Num(cfg[12]) : startBal;
-        double dayDD = dayStart > 0 ? Math.Max(0, (dayStart - equity) / dayStart * 100) : 0;
+        double from = cfg != null && Num(cfg[12]) > 0 ? Num(cfg[12]) : start;
+        double dayDD = start > 0 ? Math.Max(0, (start - equity) / start * 100) : 0;
         double maxDD = from > 0 ? Math.Max(0, (from - equity) / from * 100) : 0;
         bool lockDay = dailyLimit > 0 && dayDD >= dailyLimit, lockHard = maxLimit > 0 && maxDD >= maxLimit;
 
@@ -105,7 +106,7 @@ static class Terminal
 
         string F(double v) => v.ToString("0.##", Inv);
         string B(bool b) => b ? "1" : "0";
-        string status = string.Join("|", login, role, state, F(balance), F(equity), F(dayStart), F(peak), F(from),
+        string status = string.Join("|", login, role, state, F(balance), F(equity), F(start), F(peak), F(from),
             F(dayDD), F(maxDD), "0", "0", "0", platform, Get("server"), Get("company"), Get("name"), Get("currency"),
             data, licence, version, Environment.TickCount.ToString(Inv), master, Get("demo") == "1" ? "1" : "0",
             Get("netting") == "1" ? "1" : "0", B(lockDay), B(lockHard), B(shadow));
