@@ -77,7 +77,7 @@ namespace BELRINOR
                     // Sharing ReadWrite and Delete lets the reader open the file while the writer
                     // holds it or renames over it.
                     using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    using (StreamReader sr = new StreamReader(fs, Encoding.Default, true))
+                    using (StreamReader sr = new StreamReader(fs, new UTF8Encoding(false), true))
                         return sr.ReadToEnd();
                 }
                 catch (FileNotFoundException) { return null; }
@@ -603,7 +603,7 @@ namespace BELRINOR
                 Process[] ps;
                 try { ps = Process.GetProcessesByName(n); } catch { continue; }
                 foreach (Process p in ps)
-                { try { paths.Add(p.MainModule.FileName); } catch { } }
+                    using (p) { try { paths.Add(p.MainModule.FileName); } catch { } }
             }
             foreach (TerminalInfo t in list) t.Running = t.Exe != "" && paths.Contains(t.Exe);
         }

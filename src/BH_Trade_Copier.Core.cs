@@ -415,9 +415,10 @@ namespace BELRINOR
                 s.Equity, s.Balance, s.DayPL, s.DayDD, s.MaxDD,
                 s.OpenCopied, s.CopiedToday, s.LatencyMs,
                 s.Licence, s.LockDay, s.LockHard, s.Shadow, s.Demo,
+                s.Version, s.Platform, s.Server, s.Company, s.Currency,
                 c == null ? "" : c.Nickname + c.Enabled + c.Shadow + LotText(c),
                 c == null ? 0 : c.DailyDD, c == null ? 0 : c.MaxDD,
-                h == null ? "-" : h.ClosedToday + "/" + h.Yesterday + "/" + h.Week + "/" + h.Month + "/" + h.Total + "/" + h.Count);
+                h == null ? "-" : h.ClosedToday + "/" + h.Yesterday + "/" + h.Week + "/" + h.Month + "/" + h.Total + "/" + h.Count + "/" + h.WinRate);
         }
 
         static string Trunc(string s, int n)

@@ -231,7 +231,7 @@ namespace BELRINOR
             // If the user refuses to leave Copy Setup, the clicked nav item has already taken the
             // click. The highlight is put back on "setup" so the sidebar still matches the page on
             // show.
-            if (page == "setup" && key != "setup" && !ConfirmLeave())
+            if (page == "setup" && !ConfirmLeave())
             {
                 foreach (var n in nav) { n.Selected = (string)n.Tag == "setup"; n.Invalidate(); }
                 return;
@@ -252,7 +252,8 @@ namespace BELRINOR
             title.Text = info[key][0]; subtitle.Text = info[key][1];
 
             // The editor is reloaded from cfg every time the page is entered. Unsaved edits were
-            // either saved or discarded by ConfirmLeave before leaving, so nothing is lost here.
+            // either saved or discarded by ConfirmLeave before leaving or re-entering, so nothing
+            // is lost here.
             if (key == "setup") { RefreshAccountList(); if (selLogin != "") LoadEditor(selLogin); }
             if (key == "term") RescanTerminals(false);
             if (key == "log") RefreshLog();
@@ -709,7 +710,9 @@ namespace BELRINOR
                 // If the user cancels, the list selection goes back to the account still in the
                 // editor.
                 if (!ConfirmLeave()) { switching = true; accList.SelectedItem = selLogin; switching = false; return; }
-                LoadEditor(login);
+                // A save in ConfirmLeave reselects the old account in the list, so the new one is
+                // selected again once it is loaded.
+                LoadEditor(login); accList.SelectedItem = login;
             };
             var hint = Theme.Lbl("Accounts appear when the EA is running in their terminal.", Theme.Small, Theme.Dim);
             hint.Dock = DockStyle.Bottom; hint.AutoSize = false; hint.Height = 30; hint.TextAlign = ContentAlignment.MiddleLeft;
@@ -1423,6 +1426,7 @@ namespace BELRINOR
                 {
                     foreach (string pname in new[] { "terminal64", "terminal" })
                         foreach (var p in Process.GetProcessesByName(pname))
+                        using (p)
                         {
                             string mine = "";
                             // Reading MainModule can throw, for example for a process of the other
@@ -1444,7 +1448,7 @@ namespace BELRINOR
                     System.Threading.Thread.Sleep(800);
                     // Portable installs are started again with /portable, so they keep using their
                     // own folder for data.
-                    Process.Start(new ProcessStartInfo(t.Exe, t.Portable ? "/portable" : "") { WorkingDirectory = t.InstallDir });
+                    using (Process.Start(new ProcessStartInfo(t.Exe, t.Portable ? "/portable" : "") { WorkingDirectory = t.InstallDir })) { }
                     done++;
                 }
                 catch (Exception e) { err = t.Name + ": " + e.Message; }

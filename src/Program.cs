@@ -189,10 +189,11 @@ namespace BELRINOR
             // items placed there survive.
             try { File.Delete(StartLnk);   if (Directory.GetFileSystemEntries(StartMenuDir).Length == 0) Directory.Delete(StartMenuDir); } catch { }
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKey(UninstKey, false); } catch { }
-            // Cannot delete our own folder while running, so hand that to a moment-later cleanup.
+            MessageBox.Show("GALBENO Trade Copier has been removed.", "GALBENO Trade Copier");
+            // Cannot delete our own folder while running, so hand that to a moment-later cleanup,
+            // started once the dialog is closed and the app is about to exit.
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Paths.LocalApp + "\"")
                     { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden, CreateNoWindow = true }); } catch { }
-            MessageBox.Show("GALBENO Trade Copier has been removed.", "GALBENO Trade Copier");
         }
     }
 

@@ -21,6 +21,8 @@ namespace BELRINOR.Tests
         protected MainForm Form;
         protected readonly Queue<DialogResult> Answers = new Queue<DialogResult>();
         protected readonly List<string> Asked = new List<string>();
+        // Runs as each dialog is seen, before it is answered.
+        protected Action Asking;
         readonly Timer answerer = new Timer { Interval = 40 };
         readonly HashSet<Form> seen = new HashSet<Form>();
 
@@ -40,6 +42,7 @@ namespace BELRINOR.Tests
                     {
                         var mb = f.GetType().GetField("msgbox_text", Any);
                         Asked.Add(mb != null ? (string)mb.GetValue(f) : string.Join("\n", All<Label>(f).Select(l => l.Text)));
+                        if (Asking != null) Asking();
                         var answer = Answers.Count > 0 ? Answers.Dequeue() : DialogResult.Cancel;
                         var owner = f.GetType().GetField("owner", Any);
                         if (owner != null && answer == DialogResult.OK) Folder(owner.GetValue(f));

@@ -40,6 +40,12 @@ namespace BELRINOR.Tests
             Pump(700);
             Assert.Equal(10300, Cards()[1].S.Equity);
             Assert.Equal("0 copying   ·   0 paused   ·   1 locked", Field<Label>("slaveSummary").Text);
+            // An older EA alone changes what the card shows, so the card is drawn again.
+            bool redrawn = false;
+            Cards()[1].Invalidated += (s, e) => redrawn = true;
+            Status("200", "slave", 4, "10300", 25, 1, 20, "1.02");
+            Pump(700);
+            Assert.True(redrawn);
             // Back from another page, a card shows the account as it is now, not as it was.
             Status("100", "master", 19, "NONE", 21, Environment.TickCount - 4000);
             Pump(700);

@@ -25,7 +25,7 @@ namespace BELRINOR.Tests
         {
             Assert.Equal(new[] { "100", "300", "200" }, List.Items.Cast<string>());
             Select("200");
-            Ctl<TextBox>("tNick").Text = "Prop A";
+            Ctl<TextBox>("tNick").Text = "Prop Ä";
             Ctl<ComboBox>("cbRole").SelectedIndex = 1;
             Ctl<NumericUpDown>("nDaily").Value = 4.5m;
             Assert.Equal("●  3 unsaved changes", Ctl<Label>("dirtyLbl").Text);
@@ -37,7 +37,7 @@ namespace BELRINOR.Tests
 
             Press("SAVE & APPLY", DialogResult.Yes);
             var a = CopierConfig.Load().Get("200");
-            Assert.Equal(new object[] { "slave", "100", "Prop A", 4.5 }, new object[] { a.Role, a.Master, a.Nickname, a.DailyDD });
+            Assert.Equal(new object[] { "slave", "100", "Prop Ä", 4.5 }, new object[] { a.Role, a.Master, a.Nickname, a.DailyDD });
             Assert.Equal("", Ctl<Label>("dirtyLbl").Text);
             Assert.Contains(",200,SETTINGS,0,,0,saved,0,Daily drawdown limit %: 0 -> 4.5,", Settings());
             Assert.Contains("Saved 3 changes", Field<Label>("toast").Text);
@@ -81,6 +81,9 @@ namespace BELRINOR.Tests
             Nav("dash");
             Assert.Contains("Unsaved changes on #300?", Asked.Last());
             Assert.True(Field<System.Collections.Generic.Dictionary<string, Panel>>("pages")["setup"].Visible);
+            Answers.Enqueue(DialogResult.Cancel);
+            Nav("setup");
+            Assert.Equal("Changed", Ctl<TextBox>("tNick").Text);
 
             Answers.Enqueue(DialogResult.Cancel);
             Select("100");
@@ -94,7 +97,7 @@ namespace BELRINOR.Tests
             Select("100");
             Assert.Equal("", CopierConfig.Load().Get("300").Nickname);
             Assert.Equal("#100", Ctl<Label>("edTitle").Text.Split(' ')[0]);
-            Assert.Equal(4, Asked.Count);
+            Assert.Equal(5, Asked.Count);
         }
 
         [Fact]

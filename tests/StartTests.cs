@@ -84,10 +84,24 @@ namespace BELRINOR.Tests
             Answers.Enqueue(DialogResult.No);
             Assert.Equal(0, Program.Main(new[] { "/uninstall" }));
             Assert.NotNull(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UninstKey));
-            Answers.Enqueue(DialogResult.Yes); Answers.Enqueue(DialogResult.OK);
-            Assert.Equal(0, Program.Main(new[] { "/uninstall" }));
+            // A cmd.exe stand-in notes when the folder cleanup starts: not while the last dialog
+            // still keeps the app running.
+            string bin = Temp(), started = Path.Combine(bin, "started"), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\ntouch '" + started + "'\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(bin, "cmd.exe") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            bool early = false;
+            Asking = () => { System.Threading.Thread.Sleep(500); early |= File.Exists(started); };
+            try
+            {
+                Answers.Enqueue(DialogResult.Yes); Answers.Enqueue(DialogResult.OK);
+                Assert.Equal(0, Program.Main(new[] { "/uninstall" }));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
             Assert.Null(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UninstKey));
             Assert.Equal("GALBENO Trade Copier has been removed.", Asked.Last());
+            Assert.False(early);
+            Until(() => File.Exists(started));
         }
 
         [Fact]
