@@ -356,7 +356,7 @@ namespace BELRINOR
         /// Ordinal string comparison of the version, e.g. "1.02" &lt; "1.03", but "1.10" also sorts
         /// after "1.03" and "1.9" after "1.10".
         /// </summary>
-        public bool OldEa { get { return !string.IsNullOrEmpty(Version) && string.CompareOrdinal(Version, "1.03") < 0; } }
+        public bool OldEa { get { return !string.IsNullOrEmpty(Version) && string.CompareOrdinal(Version, Brand.Version) < 0; } }
         /// <summary>
         /// Without a recorded day-start value the day P/L shows 0.
         /// </summary>

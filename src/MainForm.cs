@@ -145,7 +145,7 @@ namespace BELRINOR
             var side = new Panel { Dock = DockStyle.Left, Width = 236, BackColor = Theme.Side };
             var foot = new Label { Dock = DockStyle.Bottom, Height = 54, ForeColor = Theme.Dim, Font = Theme.Small,
                 Padding = new Padding(22, 0, 0, 0), TextAlign = ContentAlignment.MiddleLeft,
-                Text = "v1.03  ·  vendor.example", Cursor = Cursors.Hand };
+                Text = "v" + Brand.Version + "  ·  vendor.example", Cursor = Cursors.Hand };
             foot.Click += (s, e) => OpenUrl("https://vendor.example/");
             side.Controls.Add(foot);
 
@@ -1387,7 +1387,7 @@ namespace BELRINOR
                 // A terminal is flagged when any account online in it reports that it is running
                 // an older EA.
                 bool restart = OnlineIn(t).Any(s => s.OldEa);
-                string state = restart ? "Restart to load v1.03" : t.EaState;
+                string state = restart ? "Restart to load v" + Brand.Version : t.EaState;
                 int r = termGrid.Rows.Add(t.Platform, who + (t.Portable ? "  (portable)" : ""),
                     t.Running ? "Yes" : "No", state, string.Join(", ", logins),
                     t.DataDir == "" ? t.InstallDir : t.DataDir);
@@ -1678,7 +1678,7 @@ namespace BELRINOR
                 var t = Theme.Lbl(sec[1], Theme.F(10f), Theme.Text); t.MaximumSize = new Size(900, 0); t.Margin = new Padding(0, 0, 0, 6);
                 flow.Controls.Add(l); flow.Controls.Add(t);
             }
-            var foot = Theme.Lbl("GALBENO Trade Copier v1.03  ·  © " + DateTime.Now.Year + " GALBENO Software  ·  vendor.example\nTrading carries risk. Copied trades can fill at different prices to the master. Start with small lot sizes.",
+            var foot = Theme.Lbl("GALBENO Trade Copier v" + Brand.Version + "  ·  © " + DateTime.Now.Year + " GALBENO Software  ·  vendor.example\nTrading carries risk. Copied trades can fill at different prices to the master. Start with small lot sizes.",
                 Theme.Small, Theme.Dim);
             foot.Margin = new Padding(0, 16, 0, 0); flow.Controls.Add(foot);
 

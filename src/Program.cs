@@ -89,7 +89,7 @@ namespace BELRINOR
                 // Creates the log folder first so the append does not fail on a fresh machine.
                 Paths.Ensure();
                 System.IO.File.AppendAllText(File,
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  v1.03"
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  v" + Brand.Version
                     + (fatal ? "  FATAL" : "") + Environment.NewLine + ex + Environment.NewLine + Environment.NewLine);
             } catch { }
             // A burst of errors from a repeating cause would otherwise stack one dialog per error.
@@ -146,7 +146,7 @@ namespace BELRINOR
             // program list shows the entry.
             using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(UninstKey)) {
                 k.SetValue("DisplayName",     "GALBENO Trade Copier");
-                k.SetValue("DisplayVersion",  "1.03");
+                k.SetValue("DisplayVersion",  Brand.Version);
                 k.SetValue("Publisher",       "GALBENO Technical Solutions");
                 k.SetValue("DisplayIcon",     ExePath);
                 k.SetValue("InstallLocation", Paths.LocalApp);
