@@ -187,9 +187,9 @@ namespace BELRINOR
             a.Login = f[1]; a.Role = f[2]; a.Master = f[3]; a.Enabled = f[4] == "1";
             a.Shadow = f[5] == "shadow";
             int lot = (int)Util.L(f[6]);
-            // Out-of-range lot mode numbers fall back to mode 3 instead of throwing, so a
+            // Out-of-range lot mode numbers fall back to BalanceRatio instead of throwing, so a
             // hand-edited or newer line still loads.
-            a.Lot = (LotMode)(lot >= 0 && lot <= 4 ? lot : 3);
+            a.Lot = lot >= 0 && lot <= (int)LotMode.RiskPercent ? (LotMode)lot : LotMode.BalanceRatio;
             a.LotValue = Util.D(f[7]); a.MaxLot = Util.D(f[8]);
             a.DailyDD = Util.D(f[9]); a.MaxDD = Util.D(f[10]); a.Trailing = f[11] == "1";
             a.StartBalance = Util.D(f[12]); a.ProfitTarget = Util.D(f[13]);
