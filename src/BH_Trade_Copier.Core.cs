@@ -257,12 +257,12 @@ namespace BELRINOR
             bool master = S.Role == "master";
             bool locked = S.LockDay || S.LockHard;
             string sstate = S.Role == "slave" ? SlaveState(S, C) : "";
-            // Maps the slave state to a colour. For a non-slave, sstate is empty and lc falls
-            // through to green, but the accent does not use it.
-            Color lc = sstate == "LOCKED" ? Theme.Red : sstate == "PAUSED" ? Theme.Amber
+            // Maps the slave state to a colour. For a non-slave, sstate is empty and stateColour
+            // falls through to green, but the accent does not use it.
+            Color stateColour = sstate == "LOCKED" ? Theme.Red : sstate == "PAUSED" ? Theme.Amber
                      : sstate == "SHADOW" ? Theme.Blue : Theme.Green;
             // Offline overrides role, so an offline master loses its gold border.
-            Color accent = !S.Online ? Theme.Line : master ? Theme.Gold : S.Role == "slave" ? lc : Theme.Blue;
+            Color accent = !S.Online ? Theme.Line : master ? Theme.Gold : S.Role == "slave" ? stateColour : Theme.Blue;
 
             // The card is inset by one pixel and shrunk by three so the 2-px master border stays
             // inside the client area.

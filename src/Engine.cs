@@ -79,7 +79,7 @@ namespace BELRINOR
             // A map entry is used only when its target exists on this slave; otherwise matching
             // falls through to the automatic rules. The key lookup ignores case, but the name
             // check does not.
-            string custom1; if (custom.TryGetValue(master, out custom1) && names.Contains(custom1)) { how = "your map"; return custom1; }
+            string mapped; if (custom.TryGetValue(master, out mapped) && names.Contains(mapped)) { how = "your map"; return mapped; }
             if (names.Contains(master)) { how = "exact"; return master; }
 
             // The slave has its own broker prefix or suffix: try "<prefix>EURUSD<suffix>".

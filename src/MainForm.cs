@@ -435,13 +435,13 @@ namespace BELRINOR
             {
                 var card = existing[i];
                 var cfgNow = cfg.Get(show[i].Login);
-                AccountHistory he;
-                hist.TryGetValue(show[i].Login, out he);
+                AccountHistory history;
+                hist.TryGetValue(show[i].Login, out history);
                 // The card's Tag holds its last drawn signature. The card is invalidated only when
                 // the signature differs, so equity ticks that change nothing visible cause no
                 // repaint.
-                string snap = AccountCard.Sig(show[i], cfgNow, he);
-                card.S = show[i]; card.C = cfgNow; card.H = he;
+                string snap = AccountCard.Sig(show[i], cfgNow, history);
+                card.S = show[i]; card.C = cfgNow; card.H = history;
                 if ((string)card.Tag != snap) { card.Tag = snap; card.Invalidate(); }
             }
         }
@@ -1414,10 +1414,10 @@ namespace BELRINOR
             var need = terms.Where(t => t.Exe != "" && t.Running &&
                 OnlineIn(t).Any(s => s.OldEa)).ToList();
             if (need.Count == 0) { Toast("Every terminal is running the current EA.", false); return; }
-            var np = MessageBox.Show(this, "Restart " + need.Count + " terminal(s) to load the new copier EA?\n\n" +
+            var answer = MessageBox.Show(this, "Restart " + need.Count + " terminal(s) to load the new copier EA?\n\n" +
                 string.Join("\n", need.Select(t => "  " + t.Name)) + "\n\nOpen trades stay open at the broker. Copying pauses for about 20 seconds.",
                 "GALBENO Trade Copier", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (np != DialogResult.Yes) return;
+            if (answer != DialogResult.Yes) return;
 
             int done = 0; string err = "";
             foreach (var t in need)
@@ -1428,14 +1428,14 @@ namespace BELRINOR
                         foreach (var p in Process.GetProcessesByName(pname))
                         using (p)
                         {
-                            string mine = "";
+                            string path = "";
                             // Reading MainModule can throw, for example for a process of the other
                             // bitness or one without access. Such processes are skipped, because
                             // an empty path never matches.
-                            try { mine = p.MainModule.FileName; } catch { }
+                            try { path = p.MainModule.FileName; } catch { }
                             // Only processes started from this terminal's own executable are
                             // closed, so other terminals with the same process name keep running.
-                            if (!string.Equals(mine, t.Exe, StringComparison.OrdinalIgnoreCase)) continue;
+                            if (!string.Equals(path, t.Exe, StringComparison.OrdinalIgnoreCase)) continue;
                             // CloseMainWindow asks the terminal to close the way a user would,
                             // letting it save its state. It is not killed.
                             p.CloseMainWindow();
@@ -1555,17 +1555,17 @@ namespace BELRINOR
         {
             var p = NewPage("log");
             var bar = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = Theme.Bg };
-            var l1 = Theme.Lbl("Account", Theme.Small, Theme.Dim); l1.Location = new Point(0, 12);
+            var accountLbl = Theme.Lbl("Account", Theme.Small, Theme.Dim); accountLbl.Location = new Point(0, 12);
             logFilter = Combo(new[] { "All accounts" }, 260); logFilter.Location = new Point(56, 8);
             logFilter.SelectedIndexChanged += (s, e) => RefreshLog();
-            var l3 = Theme.Lbl("Show", Theme.Small, Theme.Dim); l3.Location = new Point(334, 12);
+            var showLbl = Theme.Lbl("Show", Theme.Small, Theme.Dim); showLbl.Location = new Point(334, 12);
             logType = Combo(new[] { "Everything", "Closed trades (P/L)", "Opens", "Skips and errors", "Master trades only", "Settings, limits and commands" }, 190);
             logType.Location = new Point(374, 8);
             logType.SelectedIndexChanged += (s, e) => RefreshLog();
             var openLog = new BButton("OPEN LOG FOLDER", 170); openLog.Location = new Point(580, 4);
             openLog.Click += (s, e) => { try { Process.Start("explorer.exe", "\"" + Paths.Logs + "\""); } catch { } };
             logSum = Theme.Lbl("", Theme.F(9.5f, FontStyle.Bold), Theme.Text); logSum.Location = new Point(0, 50);
-            bar.Controls.AddRange(new Control[] { l1, logFilter, l3, logType, openLog, logSum });
+            bar.Controls.AddRange(new Control[] { accountLbl, logFilter, showLbl, logType, openLog, logSum });
 
             logGrid = new DataGridView { Dock = DockStyle.Fill };
             Theme.StyleGrid(logGrid); DoubleBuffer(logGrid);
