@@ -302,7 +302,7 @@ namespace BELRINOR
             y += 26;
             // When a nickname exists, it takes the title line in gold, and the title moves to the
             // subline in place of the server.
-            bool named = (C != null && !string.IsNullOrEmpty(C.Nickname));
+            bool named = C != null && !string.IsNullOrEmpty(C.Nickname);
             using (SolidBrush b = new SolidBrush(named ? Theme.Gold : Theme.Text))
                 g.DrawString(Trunc(named ? C.Nickname : S.Title, 36),
                              Theme.F(10.5f, FontStyle.Bold), b, pad, y);
@@ -386,7 +386,7 @@ namespace BELRINOR
 
             Rectangle tr = TradesRect;
             using (Pen pen = new Pen(Theme.Line))
-                g.DrawLine(pen, (int)pad, tr.Y - 2, Width - (int)pad, tr.Y - 2);
+                g.DrawLine(pen, pad, tr.Y - 2, Width - pad, tr.Y - 2);
             if (hotTrades)
                 using (GraphicsPath p = Theme.Round(new RectangleF(tr.X, tr.Y + 1, tr.Width, tr.Height - 4), 6))
                 using (SolidBrush b = new SolidBrush(Theme.Card2)) g.FillPath(b, p);

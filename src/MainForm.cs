@@ -342,7 +342,7 @@ namespace BELRINOR
         FlowLayoutPanel cards;
         Label emptyDash;
 
-        // Four KPI tiles - one owner-drawn panel, no label-overlap bugs
+        // Four KPI tiles, all drawn on one owner-drawn panel
         void PaintKpis(Graphics g)
         {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -419,8 +419,7 @@ namespace BELRINOR
                     {
                         var card = (AccountCard)o;
                         if (e.Button != MouseButtons.Left || card.S == null) return;
-                        var r = card.MenuRect;
-                        if (r.Contains(e.Location)) CardMenu(card.S.Login).Show(card, new Point(card.MenuRect.Right - 4, card.MenuRect.Bottom));
+                        if (card.MenuRect.Contains(e.Location)) CardMenu(card.S.Login).Show(card, new Point(card.MenuRect.Right - 4, card.MenuRect.Bottom));
                         else if (card.TradesRect.Contains(e.Location)) ShowTrades(card);
                         else { Show("setup"); SelectAccount(card.S.Login); }
                     };
