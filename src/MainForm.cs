@@ -28,7 +28,7 @@ namespace BELRINOR
         readonly List<Tuple<string, Control>> fields = new List<Tuple<string, Control>>();
         Dictionary<string, string> loadedSnap;       // the editor as last loaded or saved
         Label dirtyLbl;
-        protected override System.Windows.Forms.CreateParams CreateParams
+        protected override CreateParams CreateParams
         { get { var p = base.CreateParams; p.ExStyle |= 0x02000000; return p; } }   // WS_EX_COMPOSITED: no overdraw flicker
         Label slaveSummary;
 

@@ -200,7 +200,7 @@ namespace BELRINOR
     /// <summary>Shown when the single .exe is run from anywhere other than its install folder.</summary>
     public class InstallForm : Form
     {
-        System.Windows.Forms.CheckBox desk;
+        CheckBox desk;
         Label msg;
 
         public InstallForm()
@@ -210,7 +210,7 @@ namespace BELRINOR
             FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Theme.Bg; ForeColor = Theme.Text; Font = Theme.Body;
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             var lg = new Logo { Dock = DockStyle.Top, BackColor = Theme.Bg, Height = 86 };
             var lb = Payload.Logo;
@@ -222,7 +222,7 @@ namespace BELRINOR
             var s = Theme.Lbl("Copies trades between your MT4 and MT5 accounts in milliseconds,\nwith lot sizing and drawdown limits for every account.\n\nInstalls to:  " + Paths.LocalApp, Theme.Body, Theme.Dim);
             s.Location = new System.Drawing.Point(30, 146);
 
-            desk = new System.Windows.Forms.CheckBox { Text = "Add a desktop shortcut", Checked = true, AutoSize = true, ForeColor = Theme.Text, Location = new System.Drawing.Point(30, 246), FlatStyle = System.Windows.Forms.FlatStyle.Flat };
+            desk = new CheckBox { Text = "Add a desktop shortcut", Checked = true, AutoSize = true, ForeColor = Theme.Text, Location = new System.Drawing.Point(30, 246), FlatStyle = FlatStyle.Flat };
             msg  = Theme.Lbl("", Theme.Small, Theme.Gold); msg.Location = new System.Drawing.Point(30, 330);
 
             var go = BButton.Primary("INSTALL", 160); go.Location = new System.Drawing.Point(30, 280);
